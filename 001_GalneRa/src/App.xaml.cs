@@ -67,11 +67,11 @@ namespace GalneRa
         {
             services.AddSingleton<ILoggerService, LoggerService>();
 
-            services.AddSingleton<LibVLCManager>();
+            services.AddSingleton(provider => new LibVLCManager(CreateRTSPLibVLC));
 
-            services.AddSingleton<LibVLCBackManager>();
+            services.AddSingleton(provider => new LibVLCBackManager(CreatePlaybackLibVLC));
 
-            services.AddSingleton<LibVLCRecordManager>();
+            services.AddSingleton(provider => new LibVLCRecordManager(CreateRecorderLibVLC));
 
             // The closure captures the singleton manager, so every delegate resolved from here
             // reaches the same per-channel instances. The renew flag is passed through unchanged.

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using GalneRa.Configurations;
 using GalneRa.model;
 using GalneRa.Services;
 using GalneRa.Tools;
@@ -196,6 +197,7 @@ namespace GalneRa.Pages
 
         private void PauseAllPlayers()
         {
+            _mediaManager.PauseAllPlayers();
         }
 
         private void MuteAllPlayers()
@@ -348,6 +350,7 @@ namespace GalneRa.Pages
                     _focusedVideoIndex = _currentPage;
                 }
                 InitializeSplitScreen();
+                InitMedia();
                 _navigationManager.UpdatePageNavigation();
             }
         }
@@ -495,6 +498,7 @@ namespace GalneRa.Pages
                 Console.WriteLine($"切换到单分屏模式，显示摄像头: {_viewModel.CameraItems[index].CameraName} (索引: {index})");
             }
             InitializeSplitScreen();
+            InitMedia();
         }
 
         private void InitializeGlobalMouseHook()
@@ -1927,7 +1931,7 @@ namespace GalneRa.Pages
                         "application/json"
                     );
 
-                    var (status, responseString) = await AuthService.Instance.PostAsync("/Privira/BusinessAPI/V3.4/PC/ActivateDevice", content);
+                    var (status, responseString, _) = await AuthService.Instance.PostAsync("/Privira/BusinessAPI/V3.4/PC/ActivateDevice", content, "", "");
                     var jsonObject = Newtonsoft.Json.Linq.JObject.Parse(responseString);
                     // ErrorCode "0" means the Message field carries the new address. Codes 74016
                     // and 74015 log the user out. Any other code marks the tile offline.

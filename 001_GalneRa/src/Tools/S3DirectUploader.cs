@@ -43,7 +43,7 @@ namespace GalneRa.Tools
                 string uploadUrl = $"/Privira/BusinessAPI/V3.4/PC/GetPUTS3Url?oemDeviceId=1111111&fileName={_loginName}_{_fileName}";
                 var json = JsonSerializer.Serialize(new { });
                 var requestContent = new StringContent(json, Encoding.UTF8, "application/json");
-                var (headers, responseBody) = await AuthService.Instance.PostAsync(uploadUrl, requestContent, "", "");
+                var (headers, responseBody, _) = await AuthService.Instance.PostAsync(uploadUrl, requestContent, "", "");
 
                 JObject newResult = JObject.Parse(responseBody);
                 if (newResult["ErrorCode"].ToString() == "0")

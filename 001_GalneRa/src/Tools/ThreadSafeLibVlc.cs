@@ -95,9 +95,9 @@ namespace GalneRa.Tools
                 };
                 _timeChangedHandlers[mp] = timeChangedHandler;
                 mp.TimeChanged += timeChangedHandler;
-                // Frame monitoring is attached at creation, so every player made here reports
-                // frame times.
-                MonitorFrame(mp);
+                // No frame monitoring here: its video callbacks give libvlc no picture buffer,
+                // which crashes the process at the first frame and takes the picture from the
+                // VideoView.
                 return mp;
             }
             finally
@@ -394,6 +394,10 @@ namespace GalneRa.Tools
 
             try
             {
+                // Subscribed before Play(): resuming a paused player raises Playing inside it.
+                player.Playing += OnPlaying;
+                player.EndReached += OnEndReached;
+
                 // use lock only around the native Play() call
                 await _vlcLock.WaitAsync(cts.Token).ConfigureAwait(false);
                 try
@@ -414,9 +418,6 @@ namespace GalneRa.Tools
                 }
                 if (!started)
                     return false;
-
-                player.Playing += OnPlaying;
-                player.EndReached += OnEndReached;
 
                 var completedTask = await Task.WhenAny(tcs.Task, Task.Delay(to, cts.Token)).ConfigureAwait(false);
                 // Returns true only if Playing arrived before the timeout. A timeout here does not

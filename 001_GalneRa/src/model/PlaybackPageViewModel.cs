@@ -1,4 +1,5 @@
 using GalneRa.Command;
+using GalneRa.Services;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
@@ -118,6 +119,15 @@ public class PlaybackPageViewModel : INotifyPropertyChanged
 
     private void LoadCameraData()
     {
+        foreach (var item in GlobalData.Instance.CameraItems)
+        {
+            CameraItems.Add(item);
+        }
+
+        foreach (var item in GlobalData.Instance.CameraItemsOut)
+        {
+            CameraItemsOut.Add(item);
+        }
     }
 
     /// <summary>
