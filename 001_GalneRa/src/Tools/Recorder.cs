@@ -60,17 +60,24 @@ namespace GalneRa.Tools
             previous?.Dispose();
         }
 
-        public Task StopAsync() => Task.Run(() =>
+        /// <summary>
+        /// Stops on the calling thread, so the file is whole when this returns, awaited or not:
+        /// the live page stops its recorders without awaiting them as the program closes.
+        /// </summary>
+        public Task StopAsync()
         {
             lock (_lock)
             {
                 _timer?.Dispose();
-                if (_player == null) return;
-                _player.Stop();
-                _player.Dispose();
-                _media.Dispose();
-                _player = null;
+                if (_player != null)
+                {
+                    _player.Stop();
+                    _player.Dispose();
+                    _media.Dispose();
+                    _player = null;
+                }
             }
-        });
+            return Task.CompletedTask;
+        }
     }
 }
