@@ -23,7 +23,6 @@ namespace GalneRa.Tools
                 {
                     Text = cameraName,
                     Foreground = Brushes.White,
-                    Background = new SolidColorBrush(Color.FromArgb(96, 0, 0, 0)),
                     Padding = new Thickness(4, 1, 4, 1)
                 }
             };
