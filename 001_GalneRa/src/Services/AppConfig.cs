@@ -11,7 +11,7 @@ namespace GalneRa.Services
     /// </summary>
     public static class AppConfig
     {
-        internal static string DefaultsFile = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+        private static readonly string DefaultsFile = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
         internal static string UserFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalneRa", "usersettings.json");
         private static JObject _defaults;
         private static JObject _user;
