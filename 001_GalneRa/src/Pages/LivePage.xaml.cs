@@ -106,6 +106,7 @@ namespace GalneRa.Pages
 
         public void Dispose()
         {
+            if (isDisposed) return;
             try
             {
                 // If recording disposal throws, the catch swallows the error and the media manager
@@ -868,23 +869,22 @@ namespace GalneRa.Pages
 
             private Canvas CtreateCanvas(int index)
             {
-                if (index < _parent._CanvasList.Count)
+                while (index >= _parent._CanvasList.Count)
                 {
-                    return _parent._CanvasList[index];
-                }
-                // 创建透明Canvas用于控制视图
-                var canvasOverlay = new Canvas
-                {
-                    Name = $"canvas_{index}",
-                    Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#01000000")),
-                    VerticalAlignment = VerticalAlignment.Stretch,
-                    HorizontalAlignment = HorizontalAlignment.Stretch
-                };
+                    // 创建透明Canvas用于控制视图
+                    var canvasOverlay = new Canvas
+                    {
+                        Name = $"canvas_{_parent._CanvasList.Count}",
+                        Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#01000000")),
+                        VerticalAlignment = VerticalAlignment.Stretch,
+                        HorizontalAlignment = HorizontalAlignment.Stretch
+                    };
 
-                canvasOverlay.MouseLeftButtonDown += Canvas_Click;
-                canvasOverlay.MouseRightButtonDown += Canvas_Right_Click;
-                _parent._CanvasList.Add(canvasOverlay);
-                return canvasOverlay;
+                    canvasOverlay.MouseLeftButtonDown += Canvas_Click;
+                    canvasOverlay.MouseRightButtonDown += Canvas_Right_Click;
+                    _parent._CanvasList.Add(canvasOverlay);
+                }
+                return _parent._CanvasList[index];
             }
 
             private void Canvas_Click(object sender, MouseButtonEventArgs e)
