@@ -11,6 +11,11 @@ namespace GalneRa.Tools
     {
         private static readonly object _lock = new object();
 
+        /// <summary>
+        /// The folder of the daily log files, which S3DirectUploader reads too.
+        /// </summary>
+        public static readonly string LogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalneRa", "logs");
+
         public void Debug(string message) => Write("DEBUG", message);
         public void Info(string message) => Write("INFO", message);
         public void Warn(string message) => Write("WARN", message);
@@ -21,11 +26,10 @@ namespace GalneRa.Tools
 
         private void Write(string level, string message)
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalneRa", "logs");
             lock (_lock)
             {
-                Directory.CreateDirectory(folder);
-                using var stream = new FileStream(Path.Combine(folder, DateTime.Today.ToString("yyyy-MM-dd") + ".log"),
+                Directory.CreateDirectory(LogFolder);
+                using var stream = new FileStream(Path.Combine(LogFolder, DateTime.Today.ToString("yyyy-MM-dd") + ".log"),
                     FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
                 using var writer = new StreamWriter(stream);
                 writer.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}");

@@ -21,7 +21,7 @@ namespace GalneRa.Tools
         {
             _fileName = GenerateLogFileName();
             _loginName = AppConfig.CacheLogin;   
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalneRa", "logs");
+            var folder = LoggerService.LogFolder;
             _path = Path.Combine(folder, _fileName);
 
         }
