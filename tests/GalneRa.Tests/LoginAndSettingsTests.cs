@@ -54,6 +54,29 @@ public class LoginAndSettingsTests
     }
 
     [Fact]
+    public async Task Device_request_body_is_json_whatever_the_id_and_password()
+    {
+        var bodies = new ConcurrentQueue<string>();
+        using var server = new TestServer(async context =>
+        {
+            bodies.Enqueue(await new StreamReader(context.Request.InputStream).ReadToEndAsync());
+            await TestServer.Reply(context, "{\"ErrorCode\":0}");
+        });
+        TestSettings.UseServer(server.Url);
+
+        Assert.True((await AuthService.Instance.PostAsyncS(server.Url + "/device", "1234", "pw1")).success);
+        Assert.True((await AuthService.Instance.PostAsyncS(server.Url + "/device", "d1", "say \"hi\" \\o/")).success);
+
+        bodies.TryDequeue(out var numeric);
+        Assert.Equal("{\"msgId\":1234,\"deviceId\":\"1234\",\"password\":\"pw1\"}", numeric);
+        bodies.TryDequeue(out var text);
+        var json = Newtonsoft.Json.Linq.JObject.Parse(text!);
+        Assert.Equal("d1", (string?)json["msgId"]);
+        Assert.Equal("d1", (string?)json["deviceId"]);
+        Assert.Equal("say \"hi\" \\o/", (string?)json["password"]);
+    }
+
+    [Fact]
     public void Remembered_password_reads_back_after_a_restart()
     {
         TestSettings.Start();

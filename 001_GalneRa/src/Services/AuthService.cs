@@ -113,7 +113,13 @@ namespace GalneRa.Services
         /// </summary>
         public async Task<(bool success, string result, string errorMessage)> PostAsyncS(string urlpath, string oemDeviceId, string pwd)
         {
-            var str = "{\"msgId\":" + oemDeviceId + ",\"deviceId\":\"" + (oemDeviceId ?? "") + "\",\"password\":\"" + (pwd ?? "") + "\"}";
+            // A numeric device id goes as a number in msgId, any other id as a string.
+            var str = new JObject
+            {
+                ["msgId"] = System.Numerics.BigInteger.TryParse(oemDeviceId, out var msgId) ? new JValue(msgId) : new JValue(oemDeviceId),
+                ["deviceId"] = oemDeviceId ?? "",
+                ["password"] = pwd ?? ""
+            }.ToString(Newtonsoft.Json.Formatting.None);
             var content = new StringContent(str, System.Text.Encoding.UTF8, "application/json");
             var response = await _httpClient.PostAsync(urlpath, content);
             var reponseContent = await response.Content.ReadAsStringAsync();
