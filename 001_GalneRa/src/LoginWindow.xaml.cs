@@ -133,6 +133,9 @@ namespace GalneRa
         {
             if (e.Key == Key.Enter)
             {
+                // As the button does: the loading state disables the box, so a second Enter
+                // starts no second login.
+                ShowLoading();
                 AttemptLogin();
             }
         }
