@@ -21,7 +21,7 @@ namespace GalneRa.Controls
 
         public string Title
         {
-            // Bound to the header text through the DataContext set in the constructor.
+            // Bound to the header text through the DataContext the constructor gives the content.
             get => (string)GetValue(TitleProperty);
             set => SetValue(TitleProperty, value);
         }
@@ -42,9 +42,10 @@ namespace GalneRa.Controls
         {
             InitializeComponent();
 
-            // The XAML bindings for Title and Message resolve against this control, so any
-            // DataContext inherited from the host is replaced.
-            this.DataContext = this;
+            // The XAML bindings for Title and Message resolve against this control through its
+            // content, so the control itself keeps the DataContext inherited from the host, and
+            // the host's bindings on Title, Message or IsWarining reach its own data.
+            ((FrameworkElement)this.Content).DataContext = this;
 
             // 根据警告状态设置背景色
             if (IsWarining)
@@ -119,12 +120,12 @@ namespace GalneRa.Controls
                     break;
                 }
 
-                // WPF lets DialogResult be set only on a window opened with ShowDialog, so a plain
-                // Show host throws here.
+                // WPF lets DialogResult be set only on a window opened with ShowDialog; a plain
+                // Show host refuses it and is only closed.
                 if (parent is Window window)
                 {
                     // 设置DialogResult（可选）
-                    window.DialogResult = this.Result;
+                    try { window.DialogResult = this.Result; } catch (InvalidOperationException) { }
                     window.Close(); // 关闭窗口
                     break;
                 }
