@@ -66,6 +66,7 @@ namespace GalneRa.Tools
             {
                 _d3dImage = d3dImage;
                 _d3dImage.IsFrontBufferAvailableChanged += D3DImage_IsFrontBufferAvailableChanged;
+                _d3dImage.Changed += D3DImage_Changed;
                 CompositionTarget.Rendering += CompositionTarget_Rendering;
                 // The stamp is reset at bind time so that time spent before monitoring began does
                 // not count as a stall.
@@ -80,15 +81,21 @@ namespace GalneRa.Tools
             _lastRenderTime = DateTime.Now;
         }
 
+        private void D3DImage_Changed(object sender, EventArgs e)
+        {
+            // The image changes each time VLC hands it a new frame, which is the activity watched.
+            _lastRenderTime = DateTime.Now;
+        }
+
         private void CompositionTarget_Rendering(object sender, EventArgs e)
         {
             var elapsedSeconds = (DateTime.Now - _lastRenderTime).TotalSeconds;
-            // The stamp is reset on every Rendering callback, so the timeout fires only when the
-            // gap between two consecutive callbacks exceeds the limit. Example: with 5 s, a 6 s
-            // stall raises one notice, then the next frame starts a fresh count.
-            _lastRenderTime = DateTime.Now;
+            // Each WPF frame only checks the time since the last video frame. Example: with 5 s,
+            // a 6 s stall raises one notice, and the stamp is reset so a longer stall raises one
+            // more every 5 s rather than one every WPF frame.
             if (elapsedSeconds > _timeoutSeconds)
             {
+                _lastRenderTime = DateTime.Now;
                 RenderStatusChanged?.Invoke($"渲染超时 {_timeoutSeconds}s");
             }
         }
@@ -98,6 +105,7 @@ namespace GalneRa.Tools
             if (_d3dImage != null)
             {
                 _d3dImage.IsFrontBufferAvailableChanged -= D3DImage_IsFrontBufferAvailableChanged;
+                _d3dImage.Changed -= D3DImage_Changed;
             }
             // Rendering is a static event and holds this instance until it is detached here.
             CompositionTarget.Rendering -= CompositionTarget_Rendering;
