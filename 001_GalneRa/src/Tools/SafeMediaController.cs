@@ -167,6 +167,8 @@ namespace GalneRa.Tools
                         Console.WriteLine($"Play error idx={index} ex={ex.Message}");
                     }
                 }).ConfigureAwait(false);
+                // The player holds its own reference to the media it plays.
+                media.Dispose();
             }
             catch (OperationCanceledException) { }
             finally
@@ -182,18 +184,28 @@ namespace GalneRa.Tools
             if (index >= _mediaPlayers.Count) return;
             if (_disposed) return;
 
-            await Task.Run(() =>
+            await _playSemaphore.WaitAsync().ConfigureAwait(false);
+            try
             {
-                try
+                await Task.Run(() =>
                 {
-                    var p = _mediaPlayers[index];
-                    lock (_locker)
+                    try
                     {
-                        try { if (p.IsPlaying) p.Stop(); } catch { }
+                        var p = _mediaPlayers[index];
+                        lock (_locker)
+                        {
+                            try { if (p.IsPlaying) p.Stop(); } catch { }
+                            // A stopped channel has no stream left for the watchdog to restart.
+                            if (index < _currentMrls.Count) _currentMrls[index] = null;
+                        }
                     }
-                }
-                catch { }
-            }).ConfigureAwait(false);
+                    catch { }
+                }).ConfigureAwait(false);
+            }
+            finally
+            {
+                try { _playSemaphore.Release(); } catch { }
+            }
         }
 
         // SwitchStream: 子/主码流切换（等价于 PlayAsync）
@@ -220,70 +232,80 @@ namespace GalneRa.Tools
             {
                 EnsureListCapacity(index);
 
-                // 先把 view 解绑（UI）
-                var view = index < _videoViews.Count ? _videoViews[index] : null;
-                if (view != null)
-                {
-                    await view.Dispatcher.InvokeAsync(() =>
-                    {
-                        try { view.MediaPlayer = null; } catch { }
-                    });
-                }
-
-                // remove old player from list (under lock)
-                MediaPlayer oldPlayer = null;
-                lock (_locker)
-                {
-                    if (index < _mediaPlayers.Count)
-                    {
-                        oldPlayer = _mediaPlayers[index];
-                        _mediaPlayers[index] = null;
-                    }
-                }
-
-                // stop & dispose old player safely
+                // The swap holds the play gate, so no play or stop uses the old player while it is
+                // disposed, and none makes a player of its own in the gap. The replay below takes
+                // the gate itself.
+                await _playSemaphore.WaitAsync().ConfigureAwait(false);
                 try
                 {
-                    if (oldPlayer != null)
+                    // 先把 view 解绑（UI）
+                    var view = index < _videoViews.Count ? _videoViews[index] : null;
+                    if (view != null)
                     {
-                        try { if (oldPlayer.IsPlaying) oldPlayer.Stop(); } catch { }
-                        try
+                        await view.Dispatcher.InvokeAsync(() =>
                         {
-                            oldPlayer.Dispose();
+                            try { view.MediaPlayer = null; } catch { }
+                        });
+                    }
+
+                    // remove old player from list (under lock)
+                    MediaPlayer oldPlayer = null;
+                    lock (_locker)
+                    {
+                        if (index < _mediaPlayers.Count)
+                        {
+                            oldPlayer = _mediaPlayers[index];
+                            _mediaPlayers[index] = null;
                         }
-                        catch { }
+                    }
+
+                    // stop & dispose old player safely
+                    try
+                    {
+                        if (oldPlayer != null)
+                        {
+                            try { if (oldPlayer.IsPlaying) oldPlayer.Stop(); } catch { }
+                            try
+                            {
+                                oldPlayer.Dispose();
+                            }
+                            catch { }
+                        }
+                    }
+                    catch { }
+
+                    // create a new player and attach events
+                    var newPlayer = new MediaPlayer(_libVLC);
+                    newPlayer.EnableHardwareDecoding = true;
+                    newPlayer.EnableMouseInput = false;
+                    AttachPlayerEvents(newPlayer, index);   // 必须在这里注册！
+
+                    // register new player
+                    lock (_locker)
+                    {
+                        if (index < _mediaPlayers.Count)
+                            _mediaPlayers[index] = newPlayer;
+                        else
+                        {
+                            while (_mediaPlayers.Count <= index)
+                                _mediaPlayers.Add(null);
+                            _mediaPlayers[index] = newPlayer;
+                        }
+                    }
+
+                    // attach view (UI)
+                    if (view != null)
+                    {
+                        await view.Dispatcher.InvokeAsync(() =>
+                        {
+                            try { view.MediaPlayer = newPlayer; } catch { }
+                        });
                     }
                 }
-                catch { }
-
-                // create a new player and attach events
-                var newPlayer = new MediaPlayer(_libVLC);
-                newPlayer.EnableHardwareDecoding = true;
-                newPlayer.EnableMouseInput = false;
-                AttachPlayerEvents(newPlayer, index);   // 必须在这里注册！
-
-                // register new player
-                lock (_locker)
+                finally
                 {
-                    if (index < _mediaPlayers.Count)
-                        _mediaPlayers[index] = newPlayer;
-                    else
-                    {
-                        while (_mediaPlayers.Count <= index)
-                            _mediaPlayers.Add(null);
-                        _mediaPlayers[index] = newPlayer;
-                    }
+                    try { _playSemaphore.Release(); } catch { }
                 }
-
-                // attach view (UI)
-                if (view != null)
-                {
-                    await view.Dispatcher.InvokeAsync(() =>
-                    {
-                        try { view.MediaPlayer = newPlayer; } catch { }
-                    });
-                }
-
 
                 // 如果存在原先 MRL，重放
                 var mrl = SafeGetCurrentMrl(index);
@@ -374,7 +396,8 @@ namespace GalneRa.Tools
                     }
 
                     // 如果正在播放但疑似 stuck，先短暂停止并重启（温柔恢复）
-                    p.Stop();
+                    // Stopped through the gate, so a rebuild cannot dispose the player meanwhile.
+                    await StopAsync(index).ConfigureAwait(false);
                     await Task.Delay(200).ConfigureAwait(false);
                     await PlayAsync(index, mrl, _isHigh[index]).ConfigureAwait(false);
                 }
