@@ -254,6 +254,8 @@ namespace GalneRa.Tools
                     // This runs after the delay, so an event raised during Stop cannot leave a
                     // stale entry behind.
                     _playerLastTime.TryRemove(player, out lasttimestamp);
+                    _playerLastFrame.TryRemove(player, out _);
+                    _frameStuckCount.TryRemove(player, out _);
 
                     // 6) 最终 Dispose（放在最后）
                     try
@@ -318,6 +320,11 @@ namespace GalneRa.Tools
                 {
                     // The player was already disposed, so native Play is not called.
                     if (((Internal)player).NativeReference == IntPtr.Zero) return false;
+                    // Subscribed before Play(): a quick start raises Playing before it returns.
+                    player.Playing += OnPlaying;
+                    player.EndReached += OnEndReached;
+                    player.EncounteredError += OnError;
+                    player.Buffering += OnBuffering;
                     started = player.Play(media);
                     if (started)
                     {
@@ -334,11 +341,6 @@ namespace GalneRa.Tools
                 }
                 if (!started)
                     return false;
-
-                player.Playing += OnPlaying;
-                player.EndReached += OnEndReached;
-                player.EncounteredError += OnError;
-                player.Buffering += OnBuffering;
 
                 // wait for either event or timeout
                 var completedTask = await Task.WhenAny(tcs.Task, Task.Delay(to, cts.Token)).ConfigureAwait(false);
