@@ -117,7 +117,8 @@ namespace GalneRa.Tools
             {
                 // 处理文件占用异常
                 Console.WriteLine("无法读取文件 " + filePath + ": " + ex.Message);
-                return new byte[0]; // 返回空数组
+                // Rethrown, so the caller uploads nothing rather than an empty log.
+                throw;
             }
         }
         private string GetContentType(string filePath)
