@@ -64,7 +64,7 @@ public partial class MainWindow
     {
         try
         {
-            var process = Process.GetProcessById(_mainProcessId);
+            using var process = Process.GetProcessById(_mainProcessId);
             await Task.Run(() => process.WaitForExit(10000));
         }
         catch
