@@ -824,6 +824,8 @@ namespace GalneRa.Pages
                     // Each camera's overlay canvas is created once and reused. Its name
                     // "canvas_<index>" is how a double-click finds the camera again.
                     var canvasOverlay = CtreateCanvas(cameraIndex);
+                    // The label of an earlier layout is replaced, not stacked under the new one.
+                    foreach (var oldLabel in canvasOverlay.Children.OfType<Viewbox>().ToList()) canvasOverlay.Children.Remove(oldLabel);
                     canvasOverlay.Children.Add(vb);
                     Canvas.SetRight(vb, 20);
                     Canvas.SetTop(vb, 20); 
@@ -2241,6 +2243,8 @@ namespace GalneRa.Pages
             private readonly Func<int, bool, ThreadSafeLibVlc> _vlcSafe;
             private readonly LivePageViewModel _viewModel;
             private readonly Dictionary<int, Recorder> _recorders = new Dictionary<int, Recorder>();
+            // Set under the _recorders lock when recording stops; no recorder starts after it.
+            private bool _stopped;
             private readonly FfmpegRecorderManager _ffmpegRecorderManager;
             private readonly string _recordType ;
 
@@ -2312,9 +2316,13 @@ namespace GalneRa.Pages
                         {
                             // Each recorder gets its own LibVLC instance from the factory. The
                             // recorders start 100 ms apart on a background thread so they do not
-                            // all open at once.
-                            _recorders[index] = new Recorder(_vlcSafe(index, false).CreateLibvlc(), mrl, camera.DeviceId, AppConfig.RecordingTimes, RecordingPathHelper.GetPath());
-                            _recorders[index].Start();
+                            // all open at once; a stop while they start ends the loop.
+                            lock (_recorders)
+                            {
+                                if (_stopped) return;
+                                _recorders[index] = new Recorder(_vlcSafe(index, false).CreateLibvlc(), mrl, camera.DeviceId, AppConfig.RecordingTimes, RecordingPathHelper.GetPath());
+                                _recorders[index].Start();
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -2341,8 +2349,12 @@ namespace GalneRa.Pages
                     {
                         // A restart asks the factory with the second argument set to true, whereas
                         // the first start passes false.
-                        _recorders[index] = new Recorder(_vlcSafe(index, true).CreateLibvlc(), mrl, camera.DeviceId, AppConfig.RecordingTimes, RecordingPathHelper.GetPath());
-                        _recorders[index].Start();
+                        lock (_recorders)
+                        {
+                            if (_stopped) return;
+                            _recorders[index] = new Recorder(_vlcSafe(index, true).CreateLibvlc(), mrl, camera.DeviceId, AppConfig.RecordingTimes, RecordingPathHelper.GetPath());
+                            _recorders[index].Start();
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -2356,10 +2368,14 @@ namespace GalneRa.Pages
 
             public void StopRecordingVLC()
             {
-                foreach (var recorderKeyValue in _recorders)
-                { 
-                    var recorder = recorderKeyValue.Value;
-                    recorder.StopAsync();
+                lock (_recorders)
+                {
+                    _stopped = true;
+                    foreach (var recorderKeyValue in _recorders)
+                    { 
+                        var recorder = recorderKeyValue.Value;
+                        recorder.StopAsync();
+                    }
                 }
             }
             #endregion
