@@ -16,8 +16,8 @@ namespace GalneRa.Controls
             DependencyProperty.Register(nameof(Message), typeof(string), typeof(PriviraMessageBox));
 
         // 依赖属性：是否为警告类型
-        public static readonly DependencyProperty IsWariningProperty =
-           DependencyProperty.Register(nameof(IsWarining), typeof(bool), typeof(PriviraMessageBox), new PropertyMetadata(false, OnIsWariningChanged));
+        public static readonly DependencyProperty IsWarningProperty =
+           DependencyProperty.Register(nameof(IsWarning), typeof(bool), typeof(PriviraMessageBox), new PropertyMetadata(false, OnIsWarningChanged));
 
         public string Title
         {
@@ -32,10 +32,10 @@ namespace GalneRa.Controls
             set => SetValue(MessageProperty, value);
         }
 
-        public bool IsWarining
+        public bool IsWarning
         {
-            get => (bool)GetValue(IsWariningProperty);
-            set => SetValue(IsWariningProperty, value);
+            get => (bool)GetValue(IsWarningProperty);
+            set => SetValue(IsWarningProperty, value);
         }
 
         public PriviraMessageBox()
@@ -44,11 +44,11 @@ namespace GalneRa.Controls
 
             // The XAML bindings for Title and Message resolve against this control through its
             // content, so the control itself keeps the DataContext inherited from the host, and
-            // the host's bindings on Title, Message or IsWarining reach its own data.
+            // the host's bindings on Title, Message or IsWarning reach its own data.
             ((FrameworkElement)this.Content).DataContext = this;
 
             // 根据警告状态设置背景色
-            if (IsWarining)
+            if (IsWarning)
             {
                 HeaderTittle.Background = Brushes.Red;
                 NoButton.Visibility = Visibility.Hidden;
@@ -75,7 +75,7 @@ namespace GalneRa.Controls
         /// <summary>
         /// 属性变化回调：更新视觉样式
         /// </summary>
-        private static void OnIsWariningChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnIsWarningChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // Runs for every change, including a later assignment after construction, so the
             // header colour and the cancel button follow the current value.

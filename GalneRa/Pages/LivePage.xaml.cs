@@ -22,7 +22,7 @@ namespace GalneRa.Pages
 {
     public partial class LivePage : Page, IDisposable, IEscHandler
     {
-        internal ILoggerService _Logger => _logger;
+        internal ILoggerService Logger => _logger;
         private readonly ILoggerService _logger;
         private readonly LivePageMediaManager _mediaManager;
         private readonly LivePageRecordingManager _recordingManager;
@@ -317,7 +317,7 @@ namespace GalneRa.Pages
             _focusedVideoIndex = -1;
 
             // 切换下方显示隐藏
-            BottomMenuChage("normal");
+            BottomMenuChange("normal");
 
             // 重新初始化布局
             InitializeSplitScreen();
@@ -477,7 +477,7 @@ namespace GalneRa.Pages
                 MutingVideo(_focusedVideoIndex);
                 _focusedVideoIndex = -1;
                 //只是为了控制底部菜单
-                BottomMenuChage("normal");
+                BottomMenuChange("normal");
                 Console.WriteLine($"恢复到 {_currentSplitCount} 分屏模式，第 {_currentPage + 1} 页");
             }
             else
@@ -495,7 +495,7 @@ namespace GalneRa.Pages
                 // per page.
                 _currentPage = index; // 设置到对应的页码
                 //只是为了控制底部菜单
-                BottomMenuChage("full");
+                BottomMenuChange("full");
                 Console.WriteLine($"切换到单分屏模式，显示摄像头: {_viewModel.CameraItems[index].CameraName} (索引: {index})");
             }
             InitializeSplitScreen();
@@ -548,7 +548,7 @@ namespace GalneRa.Pages
         }
 
 
-        private void BottomMenuChage(string tag) 
+        private void BottomMenuChange(string tag) 
         {
             if(tag== "normal")
             {
@@ -823,7 +823,7 @@ namespace GalneRa.Pages
                     var vb = _layout.CreateViewbox(str);
                     // Each camera's overlay canvas is created once and reused. Its name
                     // "canvas_<index>" is how a double-click finds the camera again.
-                    var canvasOverlay = CtreateCanvas(cameraIndex);
+                    var canvasOverlay = CreateCanvas(cameraIndex);
                     // The label of an earlier layout is replaced, not stacked under the new one.
                     foreach (var oldLabel in canvasOverlay.Children.OfType<Viewbox>().ToList()) canvasOverlay.Children.Remove(oldLabel);
                     canvasOverlay.Children.Add(vb);
@@ -869,7 +869,7 @@ namespace GalneRa.Pages
                 return container;
             }
 
-            private Canvas CtreateCanvas(int index)
+            private Canvas CreateCanvas(int index)
             {
                 while (index >= _parent._CanvasList.Count)
                 {
@@ -1181,7 +1181,7 @@ namespace GalneRa.Pages
             private readonly ConcurrentDictionary<MediaPlayer, EventHandler<EventArgs>> _endMediaHandlers = new();
             public List<string> OemDeviceIds { get; } = new List<string>();
             public List<bool> MediaPlayersHigh { get; } = new List<bool>();
-            private readonly PingUtility PingU = new PingUtility();
+            private readonly PingUtility _pingUtility = new PingUtility();
             /// <summary>
             /// 视频媒体管理
             /// </summary>
@@ -1436,7 +1436,7 @@ namespace GalneRa.Pages
             // 播放媒体
             public async Task SafePlayMedia(int index, bool isHigh,bool isRepair)
             {
-                // Every call to SafePlayMedia and RcreateAllMedia takes this one-slot gate, so
+                // Every call to SafePlayMedia and RecreateAllMedia takes this one-slot gate, so
                 // only one stream per page is ever started or rebuilt at a time. Tiles on a page
                 // therefore start one after another, each waiting for the previous one's delays to
                 // finish.
@@ -1762,7 +1762,7 @@ namespace GalneRa.Pages
                     // logs a message and returns.
                     if (AppConfig.VideoType != "vlc")
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + " 当前为ff模式不需要类似检测");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + " 当前为ff模式不需要类似检测");
                         return;
                     }
                     // A pass that starts while the previous one is still recovering is skipped,
@@ -1770,19 +1770,19 @@ namespace GalneRa.Pages
                     // threads.
                     if (_isCheckingRecovery)
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + " 上一个修复程序占用资源 无法进行恢复");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + " 上一个修复程序占用资源 无法进行恢复");
                         return;
                     }
                     _isCheckingRecovery = true;
 
                     try
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + $"  start*****************");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + $"  start*****************");
 
                         // 核心任务…
                         await CheckAndRecoveryPlaybacks();
 
-                        _parent._Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + $" end*****************");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + $" end*****************");
                     }
                     catch
                     {
@@ -1791,7 +1791,7 @@ namespace GalneRa.Pages
                     finally
                     {
                         // ✅ 只释放标志位，不释放 SemaphoreSlim
-                        _parent._Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + $" 修复程序结束 释放资源");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] " + Recoverflag + $" 修复程序结束 释放资源");
                         _isCheckingRecovery = false;
                     }
                 };
@@ -1812,7 +1812,7 @@ namespace GalneRa.Pages
                     {
                         int index = i;
                         UnitTest(index);
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  start");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  start");
                         // 确保有对应的播放器
                         if (i < _parent.MediaPlayers.Count)
                         {
@@ -1825,7 +1825,7 @@ namespace GalneRa.Pages
                                 // false and the camera is treated as stalled.
                                 healthResult = await _vlcSafe(index, false).EnsurePlayingAsync(mediaPlayer, GetCurrentMrl(i), 500);
                                 worked = healthResult.IsPlaying;
-                                _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  MediaPlayer status is {worked}");
+                                _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  MediaPlayer status is {worked}");
                             }
                             catch { }
                             // 检查播放器状态
@@ -1835,8 +1835,8 @@ namespace GalneRa.Pages
                                 // result resets the count to 0.
                                 _reTryCount[index] += 1;
                                 ErrorDevice(index);
-                                _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  检测到播放器卡顿，开始恢复 当前尝试次数{_reTryCount[index]}");
-                                _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  播放器卡顿 原因{healthResult.Desc}");
+                                _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  检测到播放器卡顿，开始恢复 当前尝试次数{_reTryCount[index]}");
+                                _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  播放器卡顿 原因{healthResult.Desc}");
                                 // Tiles are recovered one at a time, with a 500 ms gap after each
                                 // recovered tile.
                                 await RecoveryPlayback(mediaPlayer, index).ConfigureAwait(false);
@@ -1859,7 +1859,7 @@ namespace GalneRa.Pages
             private async Task RecoveryPlayback(MediaPlayer mediaPlayer, int index)
             {
                 // Recoveries are serialized on their own gate, which is separate from the play
-                // gate that RcreateAllMedia takes. This avoids deadlock when recovery escalates to
+                // gate that RecreateAllMedia takes. This avoids deadlock when recovery escalates to
                 // a rebuild.
                 await _playbackSemaphore.WaitAsync().ConfigureAwait(false);
                 try
@@ -1868,37 +1868,37 @@ namespace GalneRa.Pages
                 
                     var currentMrl = GetCurrentMrl(index);
 
-                    var ip = PingU.ExtractIpAddressFromUri(currentMrl);
+                    var ip = _pingUtility.ExtractIpAddressFromUri(currentMrl);
 
                     // When no IP address can be read from the address, or after more than two
                     // failed passes (from the third in a row), recovery skips the ping and asks
                     // for a new stream address.
                     if (string.IsNullOrEmpty(ip) || _reTryCount[index]>2)
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  尝试刷新地址");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  尝试刷新地址");
                         await RefreshRTSPUrlAndPlay(index).ConfigureAwait(false);
                         return;
                     }
 
                     // 使用更合适的 Ping 超时（毫秒）
-                    var pingResult = PingU.Ping(ip, 500);
+                    var pingResult = _pingUtility.Ping(ip, 500);
 
                     // If the host answers a 500 ms ping, the media is swapped on the same player.
                     // If the swap fails, there is a one-second pause and then a full rebuild. If
                     // the ping gets no answer, a new address is requested.
                     if (pingResult != null && IPStatus.Success== pingResult.Status)
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  尝试更换媒体");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  尝试更换媒体");
                         await Task.Delay(200).ConfigureAwait(false);
                         if (!await _vlcSafe(index, false).RecoverIfStuckAsync(mediaPlayer, currentMrl, 1))
                         {
-                            _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  更换媒体失败 准备进行重建");
+                            _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  更换媒体失败 准备进行重建");
                             await Task.Delay(1000).ConfigureAwait(false);
                             //需要进行重建
-                            await RcreateAllMedia(index);
+                            await RecreateAllMedia(index);
                             return;
                         }
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  更换媒体成功");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  更换媒体成功");
                         _reTryCount[index] = 0;
                         return;
                     }
@@ -1941,19 +1941,19 @@ namespace GalneRa.Pages
                     {
                         var newUrl = jsonObject["Message"].ToString();
                         _parent.ViewModel.CameraItems[index].Host = newUrl;
-                        _parent.ViewModel.CameraItems[index].RstpPwd = setPWD;
-                        // The address is read after Host and RstpPwd are updated, so it reflects
+                        _parent.ViewModel.CameraItems[index].RtspPwd = setPWD;
+                        // The address is read after Host and RtspPwd are updated, so it reflects
                         // the new values.
                         var Mrl = GetCurrentMrl(index);
                         var player = CreateOrUpdateMediaPlayer(index, false);
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址成功");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址成功");
                         if (await _vlcSafe(index, false).RecoverIfStuckAsync(player, Mrl, 1))
                         {
-                            _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址成功 并且恢复播放");
+                            _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址成功 并且恢复播放");
                         }
                         else
                         {
-                            _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址成功 但是无法恢复播放");
+                            _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址成功 但是无法恢复播放");
                         }
                         // Recording for this camera is restarted after every successful refresh,
                         // whether or not playback came back.
@@ -1966,22 +1966,22 @@ namespace GalneRa.Pages
                     else
                     {
                         _parent.ShowDeviceOverlay(index,PlayerStatus.Offline);
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新RTSP地址失败:{jsonObject["Message"]}"); 
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新RTSP地址失败:{jsonObject["Message"]}"); 
                     }
                 }
                 catch (Exception ex)
                 {
                     _parent.ShowDeviceOverlay(index, PlayerStatus.Offline);
-                    _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址异常{ex.Message}");
+                    _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  刷新地址异常{ex.Message}");
                 }
             }
 
-            public async Task RcreateAllMedia(int index)
+            public async Task RecreateAllMedia(int index)
             {
                 await _playSemaphore.WaitAsync().ConfigureAwait(false);
                 try
                 {
-                    _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建开始");
+                    _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建开始");
                     if (_parent.ViewModel.CameraItems.Count <= index) return;
 
                     var rtspUrl = GetCurrentMrl(index);
@@ -1994,7 +1994,7 @@ namespace GalneRa.Pages
                     // A rebuild always replaces the player (reNew = true). The new player stays
                     // muted after it starts.
                     var mediaPlayer = CreateOrUpdateMediaPlayer(index, true);
-                    _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建播放器");     
+                    _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建播放器");     
                     //重置
                     // 5. 创建新 Media（关键！）
                     Media newMedia;
@@ -2009,7 +2009,7 @@ namespace GalneRa.Pages
                     }
                     catch (Exception ex)
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建媒体异常{ex.Message}");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建媒体异常{ex.Message}");
                         return;
                     }
 
@@ -2023,16 +2023,16 @@ namespace GalneRa.Pages
                     {
                         if (!await _vlcSafe(index, false).SafePlayAsync(mediaPlayer, newMedia))
                         {
-                            _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建失败");
+                            _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建失败");
                             return;
                         }
                         mediaPlayer.Mute = true;
                         MediaPlayersHigh[index] = _parent.IsChangeHigh;
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建成功");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建成功");
                     }
                     catch (Exception ex)
                     {
-                        _parent._Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建异常{ex.Message}");
+                        _parent.Logger.Info($"[SetupStuckDetection Log] {Recoverflag} -- {index}  重建异常{ex.Message}");
                     }
                 }finally { 
             

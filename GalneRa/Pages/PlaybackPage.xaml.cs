@@ -63,7 +63,7 @@ namespace GalneRa.Pages
             _player ??= _vlc.CreateMediaPlayer();
             PlayerView.MediaPlayer = _player;
             var previous = _media;
-            _media = _vlc.CreatelocalFileMedia(recording.Path);
+            _media = _vlc.CreateLocalFileMedia(recording.Path);
             if (!await _vlc.SafePlayAsync(_player, _media))
             {
                 _logger.Warn($"[Playback] 无法播放 {recording.Path}");

@@ -122,11 +122,11 @@ namespace GalneRa.Services
             }.ToString(Newtonsoft.Json.Formatting.None);
             var content = new StringContent(str, System.Text.Encoding.UTF8, "application/json");
             var response = await _httpClient.PostAsync(urlpath, content);
-            var reponseContent = await response.Content.ReadAsStringAsync();
+            var responseContent = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
-                return (true, reponseContent, null);
+                return (true, responseContent, null);
             else
-                return (false, null, reponseContent);
+                return (false, null, responseContent);
         }
         public async Task<(bool success, string result, string errorMessage)> PostAsync(string path, HttpContent contentBody, string loginName, string password)
         {
@@ -135,11 +135,11 @@ namespace GalneRa.Services
                 ? path
                 : AppConfig.WebBApiHost.TrimEnd('/') + "/" + path.TrimStart('/');
             var response = await _httpClient.PostAsync(url, contentBody);
-            var reponseContent = await response.Content.ReadAsStringAsync();
+            var responseContent = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
-                return (true, reponseContent, null);
+                return (true, responseContent, null);
             else
-                return (false, null, reponseContent);
+                return (false, null, responseContent);
         }
     }
 }

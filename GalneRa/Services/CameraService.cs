@@ -68,7 +68,7 @@ namespace GalneRa.Services
                 var json = JObject.Parse(result);
                 if (json["ErrorCode"]?.ToString() != "0") return false;
                 camera.Host = json["Message"].ToString();
-                camera.RstpPwd = setPWD;
+                camera.RtspPwd = setPWD;
                 return true;
             }
             catch (Exception)

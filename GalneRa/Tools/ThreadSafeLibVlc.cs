@@ -137,7 +137,7 @@ namespace GalneRa.Tools
             }
         }
 
-        public Media CreateRecoredMedia(string mrl)
+        public Media CreateRecordMedia(string mrl)
         {
 		
 
@@ -164,7 +164,7 @@ namespace GalneRa.Tools
         /// <summary>
         /// 同步创建 Media（本地文件快速创建）
         /// </summary>
-        public Media CreatelocalFileMedia(string path)
+        public Media CreateLocalFileMedia(string path)
         {
             ThrowIfDisposed();
             if (string.IsNullOrWhiteSpace(path)) return null;

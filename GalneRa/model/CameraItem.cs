@@ -1,7 +1,7 @@
 namespace GalneRa.model
 {
     /// <summary>
-    /// A camera of the user's areas. Host and RstpPwd come from the server's ActivateDevice answer,
+    /// A camera of the user's areas. Host and RtspPwd come from the server's ActivateDevice answer,
     /// and the stream addresses are built from them, so a refresh changes all three. They are
     /// empty while Host is empty.
     /// </summary>
@@ -10,7 +10,7 @@ namespace GalneRa.model
         public string CameraName { get; set; }
         public string DeviceId { get; set; }
         public string Host { get; set; }
-        public string RstpPwd { get; set; }
+        public string RtspPwd { get; set; }
 
         // 主码流
         public string Url1 => StreamUrl("live0.h265");
@@ -19,6 +19,6 @@ namespace GalneRa.model
         // ffmpeg 录像用的主码流
         public string Urlff => Url1;
 
-        private string StreamUrl(string stream) => string.IsNullOrEmpty(Host) ? "" : $"rtsp://admin:{RstpPwd}@{Host}/{stream}";
+        private string StreamUrl(string stream) => string.IsNullOrEmpty(Host) ? "" : $"rtsp://admin:{RtspPwd}@{Host}/{stream}";
     }
 }

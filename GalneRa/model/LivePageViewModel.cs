@@ -62,15 +62,15 @@ public class LivePageViewModel : INotifyPropertyChanged
         }
     }
 
-    private bool _isOneDeivce = false;
-    public bool IsOneDeivce
+    private bool _isOneDevice = false;
+    public bool IsOneDevice
 
     {
-        get => _isOneDeivce;
+        get => _isOneDevice;
         set
         {
-            _isOneDeivce = value;
-            OnPropertyChanged(nameof(IsOneDeivce));
+            _isOneDevice = value;
+            OnPropertyChanged(nameof(IsOneDevice));
         }
     }
 

@@ -48,8 +48,8 @@ public class CameraLoadingTests
         var door = online[0];
         Assert.Equal("Door", door.CameraName);
         Assert.Equal("127.0.0.1:8554", door.Host);
-        Assert.Equal(door.RstpPwd + "|aspen", activations["d1"]);
-        Assert.Matches("^[0-9]{10}$", door.RstpPwd);
+        Assert.Equal(door.RtspPwd + "|aspen", activations["d1"]);
+        Assert.Matches("^[0-9]{10}$", door.RtspPwd);
         Assert.EndsWith("127.0.0.1:8554/live0.h265", door.Url1);
         Assert.EndsWith("127.0.0.1:8554/live1.h265", door.Url2);
         Assert.Equal("127.0.0.1", new PingUtility().ExtractIpAddressFromUri(door.Url1));

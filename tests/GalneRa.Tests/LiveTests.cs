@@ -70,7 +70,7 @@ public class LiveTests
     public void Recovery_pings_a_camera_with_an_address_and_refreshes_one_without()
     {
         var ping = new PingUtility();
-        var camera = new CameraItem { DeviceId = "d1", Host = "127.0.0.1:554", RstpPwd = "1234567890" };
+        var camera = new CameraItem { DeviceId = "d1", Host = "127.0.0.1:554", RtspPwd = "1234567890" };
 
         var ip = ping.ExtractIpAddressFromUri(camera.Url2);
         Assert.Equal("127.0.0.1", ip);

@@ -33,7 +33,7 @@ public class PlaybackTests
             .GetInstanceForChannel(0, false);
         var player = vlc.CreateMediaPlayer();
 
-        Assert.True(await vlc.SafePlayAsync(player, vlc.CreatelocalFileMedia(TestMedia.Clip)));
+        Assert.True(await vlc.SafePlayAsync(player, vlc.CreateLocalFileMedia(TestMedia.Clip)));
         Assert.True(await vlc.SafeSetRateAsync(player, 2f));
         Assert.Equal(2f, player.Rate);
 

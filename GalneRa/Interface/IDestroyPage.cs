@@ -3,8 +3,8 @@ namespace GalneRa.Interface
     /// <summary>
     /// Called when a page is torn down so it can release what it holds.
     /// </summary>
-    public interface IDistoryPage
+    public interface IDestroyPage
     {
-        void OnDistoryed();
+        void OnDestroyed();
     }
 }
