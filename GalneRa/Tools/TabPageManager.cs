@@ -33,7 +33,7 @@ namespace GalneRa.Tools
         /// <param name="useCache">Whether to use the page cache (default: false).</param>
         public void ShowAndLoadTab(TabItem tab, Type pageType, bool useCache = false)
         {
-            bool lastPage = true;
+            bool fromCache = true;
             tab.Visibility = System.Windows.Visibility.Visible;
             _mainTabControl.SelectedItem = tab;
 
@@ -56,13 +56,13 @@ namespace GalneRa.Tools
                 // Without useCache the new page is kept only by the frame and is replaced on the
                 // next load, so DestroyPage cannot reach it later.
                 if (useCache) _pageCache[pageType] = page;
-                lastPage = false;
+                fromCache = false;
             }
             frame.Content = page;
             // OnActivated runs only for a page taken from the cache with useCache set; a newly
             // created page is never notified, and a cached page fetched with useCache false is
             // shown without it.
-            if (page is IActivatablePage activatablePage && lastPage && useCache)
+            if (page is IActivatablePage activatablePage && fromCache && useCache)
             {
                 activatablePage.OnActivated();
             }
