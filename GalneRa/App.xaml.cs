@@ -152,7 +152,7 @@ namespace GalneRa
                 };
 
                 System.Diagnostics.Debug.WriteLine($"[Main LibVLC] 初始化参数: {string.Join(", ", options)}");
-                return new LibVLC(options.ToArray());
+                return new LibVLC(options);
             }
             catch (Exception ex)
             {
@@ -189,8 +189,7 @@ namespace GalneRa
                 };
 
                 System.Diagnostics.Debug.WriteLine($"[Recorder LibVLC] 初始化极致容错参数: {string.Join(", ", options)}");
-                var lib = new LibVLC(options.ToArray());
-                return lib;
+                return new LibVLC(options);
             }
             catch (Exception ex)
             {
@@ -227,7 +226,7 @@ namespace GalneRa
                     "--verbose=0",                     // 最少日志
                 };
 
-                var vlc = new LibVLC(options.ToArray());
+                var vlc = new LibVLC(options);
 
                 // 添加日志监听（仅输出错误）
                 vlc.Log += (s, e) =>

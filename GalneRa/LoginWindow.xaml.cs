@@ -169,7 +169,7 @@ namespace GalneRa
 
                 _logger.Info($"[{DateTime.Now:HH:mm:ss}] 开始登陆");
                 var result = await AuthService.Instance.LoginAsync(loginuser, loginpassword);
-                if (result.Item1)
+                if (result.success)
                 {
                     _logger.Info($"[{DateTime.Now:HH:mm:ss}] 登陆成功");
 
@@ -198,10 +198,10 @@ namespace GalneRa
                         _logger.Info($"[{DateTime.Now:HH:mm:ss}] 获取主防区");
 
                         // If this request fails, the window stays open and no message is shown.
-                        if (dataApiResult.Item1)
+                        if (dataApiResult.success)
                         {
 
-                            JObject Bigdata = JObject.Parse(dataApiResult.Item2);
+                            JObject Bigdata = JObject.Parse(dataApiResult.result);
                             // 跳转到主窗口
                             this.IsLoginSuccessful = true;
                             this.Username = username;
@@ -221,8 +221,7 @@ namespace GalneRa
                                     // without UserLevel throws.
                                     if (area["UserLevel"].ToString() == "master")
                                     {
-                                        var tempareas = area["AreaId"].ToString();
-                                        areas.Add(tempareas);
+                                        areas.Add(area["AreaId"].ToString());
                                     }
                                 }
                             }

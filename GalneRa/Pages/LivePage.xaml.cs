@@ -149,7 +149,6 @@ namespace GalneRa.Pages
             {
             }
         }
-        // 优化后的 InitializeSplitScreen
         private void InitializeSplitScreen()
         {
             // 在UI线程执行，先UI后媒体
@@ -301,7 +300,7 @@ namespace GalneRa.Pages
                 // Quality can only be switched here while a camera is focused. This one switches
                 // only that camera, not the page-wide flag.
                 if (_focusedVideoIndex == -1) return;
-                var high = value == 1? true:false;
+                var high = value == 1;
                 var mrl = _mediaManager.GetCurrentMrl(_focusedVideoIndex, high);
                 _mediaManager.SmoothSwitchQualityAsync(_focusedVideoIndex, mrl);
             }
@@ -327,7 +326,7 @@ namespace GalneRa.Pages
         private void ChangeHighComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (ChangeHighComboBox.SelectedItem is ComboBoxItem { Tag: string tag } && int.TryParse(tag, out var value))
-            {   bool high = value == 1 ? true : false;
+            {   bool high = value == 1;
                 // Selecting the same quality again does nothing. The page flag is set before the
                 // page switch so that GetCurrentMrl picks the new stream.
                 if (_isChangeHigh == high) return;
@@ -806,7 +805,6 @@ namespace GalneRa.Pages
             private Border CreateScreenItem(int screenIndex, int cameraIndex)
             {
                 VideoView videoView;
-                var str = "";
                 // 确保摄像头索引有效
                 if (cameraIndex < _parent.VideoViews.Count && cameraIndex < _parent.ViewModel.CameraItems.Count)
                 {
@@ -819,8 +817,7 @@ namespace GalneRa.Pages
                         // 如果视频视图已经在其他Grid中，先从原来的Grid中移除
                         parentGrid.Children.Remove(videoView);
                     }
-                    str= _parent.ViewModel.CameraItems[cameraIndex].CameraName;
-                    var vb = _layout.CreateViewbox(str);
+                    var vb = _layout.CreateViewbox(_parent.ViewModel.CameraItems[cameraIndex].CameraName);
                     // Each camera's overlay canvas is created once and reused. Its name
                     // "canvas_<index>" is how a double-click finds the camera again.
                     var canvasOverlay = CreateCanvas(cameraIndex);
@@ -1254,7 +1251,7 @@ namespace GalneRa.Pages
                 }
                 // Only one stuck-detection timer is ever created, no matter how often CreateMedia
                 // runs.
-                if (!_stuckDetectionInitialized) // 新增初始化检查
+                if (!_stuckDetectionInitialized)
                 {
                     SetupStuckDetection();
                     _stuckDetectionInitialized = true;
@@ -2160,7 +2157,7 @@ namespace GalneRa.Pages
 
                                 if (mediaPlayer.Media != null)
                                 {
-                                    (mediaPlayer.Media as IDisposable)?.Dispose();
+                                    mediaPlayer.Media?.Dispose();
                                 }
                             }
                             catch { }
@@ -2217,7 +2214,7 @@ namespace GalneRa.Pages
                     {
                         // The number of pages is the camera count divided by the tile count,
                         // rounded up. For example, 10 cameras in 4 tiles gives 3 pages.
-                        _totalPages = (int)Math.Ceiling((double)camCount / (double)_parent.CurrentSplitCount);
+                        _totalPages = (int)Math.Ceiling((double)camCount / _parent.CurrentSplitCount);
                     }
                 }
             }

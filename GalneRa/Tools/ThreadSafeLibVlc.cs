@@ -250,10 +250,9 @@ namespace GalneRa.Tools
                     }
 
                     //5) 从字典里移除计时
-                    DateTime lasttimestamp;
                     // This runs after the delay, so an event raised during Stop cannot leave a
                     // stale entry behind.
-                    _playerLastTime.TryRemove(player, out lasttimestamp);
+                    _playerLastTime.TryRemove(player, out _);
                     _playerLastFrame.TryRemove(player, out _);
                     _frameStuckCount.TryRemove(player, out _);
 
